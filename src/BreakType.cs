@@ -1,0 +1,8 @@
+namespace MelbeMex.Transport.GenericProtocol
+{
+    public enum BreakType : byte
+    {
+        OrdinaryBreak = 0,
+        NonDrivingWork = 1,
+    }
+}
