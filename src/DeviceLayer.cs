@@ -7,11 +7,6 @@ using System.Security.Cryptography;
 using log4net;
 
 namespace MelbeMex.Transport.GenericProtocol {
-    public interface IDeviceLayerEncrypter {
-        byte[] EncryptData( int imei, Byte[] buffer );
-        byte[] UnencryptData( int imei, Byte[] buffer );
-    }
-
     /// <summary>
     /// Device layer wrapper.
     /// 
