@@ -242,9 +242,9 @@ namespace MelbeMex.Transport.GenericProtocol {
         }
 
         private byte[] CreateMd5Hash() {
-            MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider();
-
-            return md5.ComputeHash( Data );
+            using ( MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider() ) {
+                return md5.ComputeHash( Data );
+            }
         }
 
         public static DeviceLayer CreateKeepAlivePacket() {

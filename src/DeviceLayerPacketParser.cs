@@ -76,6 +76,7 @@ namespace MelbeMex.Transport.GenericProtocol {
                 case DeviceLayerPacketParser.PacketState.SOD:
                     if (b == this._lastPacket.StartOfPacket)
                     {
+                        this.Reset();
                         this._buffer.WriteByte(b);
                         this._packetState = DeviceLayerPacketParser.PacketState.Type;
                         this._checksum = b;
@@ -104,6 +105,11 @@ namespace MelbeMex.Transport.GenericProtocol {
                     this._checksum += b;
                     this._segmentDataLength |= (b & 0x7F) << this._shift;
                     this._shift += 7;
+                    if ((b & 0x80) != 0 && this._shift > 28)
+                    {
+                        this._lastError = "Length has more than 5 bytes";
+                        return DeviceLayerPacketParser.AddByteResult.Error;
+                    }
                     if ((b & 0x80) == 0)
                     {
                         this._packetState = DeviceLayerPacketParser.PacketState.UnitId;

@@ -230,7 +230,7 @@ namespace MelbeMex.Transport.GenericProtocol {
 
         public static MccLayer[] SplitMccPacket( MccLayer packet, int maxPayloadSize ) {
             List<MccLayer> retval = new List<MccLayer>();
-            int packetTotal = packet.Data.Length / maxPayloadSize + 1;
+            int packetTotal = ( packet.Data.Length - 1 ) / maxPayloadSize + 1;
             _log.DebugFormat( "{0} packets for message of length {1}", packetTotal, packet.Data.Length );
             byte[] buffer;
             int offset = 0;

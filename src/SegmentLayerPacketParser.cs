@@ -47,6 +47,7 @@ namespace MelbeMex.Transport.GenericProtocol
                 case PacketState.SOP:
                     if (b == _lastPacket.StartOfPacket)
                     {
+                        Reset();
                         _buffer.WriteByte(b);
                         _packetState = PacketState.Type;
                         _checksum = b;
@@ -79,6 +80,12 @@ namespace MelbeMex.Transport.GenericProtocol
                     _checksum += b;
                     _dataLength |= ((byte)(b & 127)) << _shift;
                     _shift += 7;
+
+                    if ((b & 128) != 0 && _shift > 28)
+                    {
+                        _lastError = "Length has more than 5 bytes";
+                        return AddByteResult.Error;
+                    }
 
                     if ((b & 128) == 0)
                     {

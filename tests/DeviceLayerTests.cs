@@ -116,11 +116,11 @@ namespace MelbeMex.Transport.GenericProtocol.Tests
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
-        public void ParserGivesPacketsWithResetBetween(bool md5)
+        public void ParserGivesPacketsWithAndWithoutReset(bool md5)
         {
             var parser = new DeviceLayerPacketParser();
             var bytes = SampleDevice(md5).GetBytes();
-            for (int round = 0; round < 2; round++)
+            for (int round = 0; round < 3; round++)
             {
                 for (int i = 0; i < bytes.Length - 1; i++)
                 {
@@ -129,7 +129,10 @@ namespace MelbeMex.Transport.GenericProtocol.Tests
                 Assert.Equal(DeviceLayerPacketParser.AddByteResult.PacketReady, parser.AddByte(bytes[bytes.Length - 1]));
                 Assert.Equal(123456, parser.LastPacket.UnitId);
                 Assert.Equal(2, parser.LastPacket.Segments.Count);
-                parser.Reset();
+                if (round == 0)
+                {
+                    parser.Reset();
+                }
             }
         }
 

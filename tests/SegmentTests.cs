@@ -48,11 +48,11 @@ namespace MelbeMex.Transport.GenericProtocol.Tests
         }
 
         [Fact]
-        public void ParserGivesPacketsWithResetBetween()
+        public void ParserGivesPacketsWithAndWithoutReset()
         {
             var parser = new SegmentLayerPacketParser();
             var bytes = SampleSegment();
-            for (int round = 0; round < 2; round++)
+            for (int round = 0; round < 3; round++)
             {
                 for (int i = 0; i < bytes.Length - 1; i++)
                 {
@@ -61,7 +61,10 @@ namespace MelbeMex.Transport.GenericProtocol.Tests
                 Assert.Equal(SegmentLayerPacketParser.AddByteResult.PacketReady, parser.AddByte(bytes[bytes.Length - 1]));
                 Assert.Equal(200, parser.LastPacket.Type);
                 Assert.Equal(new byte[] { 9, 8, 7 }, parser.LastPacket.Data);
-                parser.Reset();
+                if (round == 0)
+                {
+                    parser.Reset();
+                }
             }
         }
 
