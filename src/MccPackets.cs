@@ -9,7 +9,7 @@ namespace MelbeMex.Transport.GenericProtocol {
             IMccPacket packet;
             if ( channel == -1 ) {
                 OldProtocol.MCCPacket pck = new OldProtocol.MCCPacket();
-                pck.cMessageType = 172;
+                pck.cMessageType = MCCPacket.ACK;
                 packet = pck;
             } else {
                 MccLayer pck = new MccLayer();
@@ -27,7 +27,7 @@ namespace MelbeMex.Transport.GenericProtocol {
             IMccPacket packet;
             if ( channel == -1 ) {
                 OldProtocol.MCCPacket pck = new OldProtocol.MCCPacket();
-                pck.cMessageType = 255;
+                pck.cMessageType = MCCPacket.NAK;
                 packet = pck;
             } else {
                 MccLayer pck = new MccLayer();
@@ -44,7 +44,7 @@ namespace MelbeMex.Transport.GenericProtocol {
         public static IMccPacket CreateMccDataPacket( int channel, int unitId, int sequenceNumber, byte[] payload, int packetNumber, int packetTotal ) {
             IMccPacket packet;
             if ( channel == -1 ) {
-                OldProtocol.MCCPacket pck = new OldProtocol.MCCPacket( payload, packetNumber, packetTotal, 68 );
+                OldProtocol.MCCPacket pck = new OldProtocol.MCCPacket( payload, packetNumber, packetTotal, MCCPacket.DATA_PKT_TYPE );
                 packet = pck;
             } else {
                 MccLayer pck = new MccLayer();
@@ -64,7 +64,7 @@ namespace MelbeMex.Transport.GenericProtocol {
 
         public static IMccPacket DecodeMccPacket( byte[] data ) {
             IMccPacket packet;
-            if ( data[0] == 1 ) {
+            if ( data[0] == MCCPacket.SOH ) {
                 packet = MCCPacket.Parse( data );
             } else {
                 MccLayer mcc = new MccLayer();

@@ -93,12 +93,12 @@ namespace MelbeMex.Transport.GenericProtocol.OldProtocol
 
         public MCCPacket()
         {
-            this.Initialise(null, 1, 1, 0x44);
+            this.Initialise(null, 1, 1, DATA_PKT_TYPE);
         }
 
         public MCCPacket(byte[] payload)
         {
-            this.Initialise(payload, 1, 1, 0x44);
+            this.Initialise(payload, 1, 1, DATA_PKT_TYPE);
         }
 
         private MCCPacket(string sFailReason)
@@ -108,7 +108,7 @@ namespace MelbeMex.Transport.GenericProtocol.OldProtocol
 
         public MCCPacket(byte[] payload, int pktNumber, int pktTotal)
         {
-            this.Initialise(payload, pktNumber, pktTotal, 0x44);
+            this.Initialise(payload, pktNumber, pktTotal, DATA_PKT_TYPE);
         }
 
         public MCCPacket(byte[] payload, int pktNumber, int pktTotal, byte cPktType)
@@ -165,7 +165,7 @@ namespace MelbeMex.Transport.GenericProtocol.OldProtocol
             {
                 return "Byte array was Zero-length";
             }
-            if (sourceBytes[0] != 1)
+            if (sourceBytes[0] != SOH)
             {
                 return "Packet does not begin with SOH";
             }
@@ -184,7 +184,7 @@ namespace MelbeMex.Transport.GenericProtocol.OldProtocol
             this.iUnitId = (uint) sourceBytes[num++] << 8;
             this.iUnitId += sourceBytes[num++];
             this.iSequenceNumber = sourceBytes[num++];
-            if ((this.cMessageType == 0xAC) || (this.cMessageType == 0xFF))
+            if ((this.cMessageType == ACK) || (this.cMessageType == NAK))
             {
                 return "";
             }
@@ -201,7 +201,7 @@ namespace MelbeMex.Transport.GenericProtocol.OldProtocol
             {
                 return "Packet too short";
             }
-            if (sourceBytes[(((HeaderLength + this.iPayloadLength) + TrailerLength) - 1)] != 4)
+            if (sourceBytes[(((HeaderLength + this.iPayloadLength) + TrailerLength) - 1)] != EOT)
             {
                 return "Packet does not end with EOT";
             }
@@ -242,7 +242,7 @@ namespace MelbeMex.Transport.GenericProtocol.OldProtocol
             {
                 return new MCCPacket("Byte array was Zero-length");
             }
-            if (sourceBytes[0] != 1)
+            if (sourceBytes[0] != SOH)
             {
                 return new MCCPacket("Packet does not begin with SOH");
             }
@@ -262,7 +262,7 @@ namespace MelbeMex.Transport.GenericProtocol.OldProtocol
             packet.iUnitId = (uint) sourceBytes[num++] << 8;
             packet.iUnitId += sourceBytes[num++];
             packet.iSequenceNumber = sourceBytes[num++];
-            if ((packet.cMessageType == 0xAC) || (packet.cMessageType == 0xFF))
+            if ((packet.cMessageType == ACK) || (packet.cMessageType == NAK))
             {
                 return packet;
             }
@@ -279,7 +279,7 @@ namespace MelbeMex.Transport.GenericProtocol.OldProtocol
             {
                 return new MCCPacket("Packet too short");
             }
-            if (sourceBytes[(((HeaderLength + packet.iPayloadLength) + TrailerLength) - 1)] != 4)
+            if (sourceBytes[(((HeaderLength + packet.iPayloadLength) + TrailerLength) - 1)] != EOT)
             {
                 return new MCCPacket("Packet does not end with EOT");
             }
@@ -336,12 +336,12 @@ namespace MelbeMex.Transport.GenericProtocol.OldProtocol
         {
             int index = 0;
             byte[] array = new byte[this.iPayloadLength + OverheadLength];
-            array[index++] = 1;
+            array[index++] = SOH;
             array[index++] = this.cMessageType;
             array[index++] = (byte) ((this.iUnitId & 0xff00) >> 8);
             array[index++] = (byte) (this.iUnitId & 0xff);
             array[index++] = (byte) (this.iSequenceNumber & 0xff);
-            if ((this.cMessageType == 0xAC) || (this.cMessageType == 0xFF))
+            if ((this.cMessageType == ACK) || (this.cMessageType == NAK))
             {
                 byte[] buffer = new byte[AckNakLength];
                 Array.Copy(array, 0, buffer, 0, AckNakLength);
@@ -360,7 +360,7 @@ namespace MelbeMex.Transport.GenericProtocol.OldProtocol
             int num2 = CalculateCheckSum(array, 0, index);
             array[index++] = (byte) ((num2 & 0xff00) >> 8);
             array[index++] = (byte) (num2 & 0xff);
-            array[index++] = 4;
+            array[index++] = EOT;
             return array;
         }
 
@@ -379,19 +379,19 @@ namespace MelbeMex.Transport.GenericProtocol.OldProtocol
             {
                 switch (this.cMessageType)
                 {
-                    case 0xff:
+                    case NAK:
                         return MccPacketType.Nack;
 
-                    case 0xac:
+                    case ACK:
                         return MccPacketType.Ack;
 
-                    case 0x4b:
+                    case KEEPALIVE_TYPE:
                         return MccPacketType.KeepAlive;
 
-                    case 0x58:
+                    case SIGN_OFF_TYPE:
                         return MccPacketType.SignOff;
 
-                    case 0x44:
+                    case DATA_PKT_TYPE:
                         return MccPacketType.Data;
                 }
                 return MccPacketType.Unknown;
