@@ -41,9 +41,9 @@ namespace MelbeMex.Transport.GenericProtocol.OldProtocol
             {
                 if (value.Length > 3)
                 {
-                    int num = value.Length - 3;
-                    this.bRaw = new byte[num];
-                    for (int i = 0; i < num; i++)
+                    int length = value.Length - 3;
+                    this.bRaw = new byte[length];
+                    for (int i = 0; i < length; i++)
                     {
                         this.bRaw[i] = value[i];
                     }
@@ -118,14 +118,12 @@ namespace MelbeMex.Transport.GenericProtocol.OldProtocol
 
         private static int CalculateCheckSum(byte[] data, int iStartPos, int iEndPos)
         {
-            int num = 0;
-            byte[] buffer = new byte[4];
-            ulong num2 = 0L;
+            ulong sum = 0L;
             for (int i = iStartPos; i < iEndPos; i++)
             {
-                num2 += data[i];
+                sum += data[i];
             }
-            buffer = BitConverter.GetBytes(num2);
+            byte[] buffer = BitConverter.GetBytes(sum);
             buffer[2] = 0;
             buffer[3] = 0;
             return BitConverter.ToInt32(buffer, 0);
@@ -133,22 +131,21 @@ namespace MelbeMex.Transport.GenericProtocol.OldProtocol
 
         private static int CalculateCRC(byte[] data, int iStartPos, int iEndPos)
         {
-            int num = 0;
+            int crc = 0;
             for (int i = iStartPos; i < (iEndPos - iStartPos); i++)
             {
-                num = (byte) (num >> 8) | (num << 8);
-                num ^= data[i];
-                num ^= (byte) (num & 0xff) >> 4;
-                num ^= (num << 8) << 4;
-                num ^= ((num & 0xff) << 4) << 1;
+                crc = (byte) (crc >> 8) | (crc << 8);
+                crc ^= data[i];
+                crc ^= (byte) (crc & 0xff) >> 4;
+                crc ^= (crc << 8) << 4;
+                crc ^= ((crc & 0xff) << 4) << 1;
             }
-            return (num & 0xffff);
+            return (crc & 0xffff);
         }
 
         private static int ClearTopTwoBytesOfInt(int iValue)
         {
-            byte[] bytes = new byte[4];
-            bytes = BitConverter.GetBytes(iValue);
+            byte[] bytes = BitConverter.GetBytes(iValue);
             bytes[2] = 0;
             bytes[3] = 0;
             return BitConverter.ToInt32(bytes, 0);
@@ -156,7 +153,7 @@ namespace MelbeMex.Transport.GenericProtocol.OldProtocol
 
         public string Decode(byte[] sourceBytes)
         {
-            int num = 1;
+            int index = 1;
             if (sourceBytes == null)
             {
                 return "Source byte array was null";
@@ -180,10 +177,10 @@ namespace MelbeMex.Transport.GenericProtocol.OldProtocol
                     return "Packet too short";
                 }
             }
-            this.cMessageType = sourceBytes[num++];
-            this.iUnitId = (uint) sourceBytes[num++] << 8;
-            this.iUnitId += sourceBytes[num++];
-            this.iSequenceNumber = sourceBytes[num++];
+            this.cMessageType = sourceBytes[index++];
+            this.iUnitId = (uint) sourceBytes[index++] << 8;
+            this.iUnitId += sourceBytes[index++];
+            this.iSequenceNumber = sourceBytes[index++];
             if ((this.cMessageType == ACK) || (this.cMessageType == NAK))
             {
                 return "";
@@ -192,11 +189,11 @@ namespace MelbeMex.Transport.GenericProtocol.OldProtocol
             {
                 return "Packet too short";
             }
-            this.iPayloadLength = sourceBytes[num++] << 8;
-            this.iPayloadLength += sourceBytes[num++];
-            this.iPacketNumber = sourceBytes[num++];
-            this.iPacketTotal = sourceBytes[num++];
-            this.cSpare = sourceBytes[num++];
+            this.iPayloadLength = sourceBytes[index++] << 8;
+            this.iPayloadLength += sourceBytes[index++];
+            this.iPacketNumber = sourceBytes[index++];
+            this.iPacketTotal = sourceBytes[index++];
+            this.cSpare = sourceBytes[index++];
             if (sourceBytes.Length < ((HeaderLength + this.iPayloadLength) + TrailerLength))
             {
                 return "Packet too short";
@@ -208,8 +205,8 @@ namespace MelbeMex.Transport.GenericProtocol.OldProtocol
             if (this.iPayloadLength > 0)
             {
                 this.aPayload = new byte[this.iPayloadLength];
-                Array.Copy(sourceBytes, num, this.aPayload, 0, this.iPayloadLength);
-                num += this.iPayloadLength;
+                Array.Copy(sourceBytes, index, this.aPayload, 0, this.iPayloadLength);
+                index += this.iPayloadLength;
             }
             else
             {
@@ -221,19 +218,19 @@ namespace MelbeMex.Transport.GenericProtocol.OldProtocol
                 destinationArray[i] = sourceBytes[i];
             }
             this.CRCBytes = destinationArray;
-            int num3 = sourceBytes[num++] << 8;
-            num3 += sourceBytes[num++];
-            int num4 = CalculateCheckSum(this.CRCBytes, 0, this.CRCBytes.Length);
-            if ((num3 != 0) && (num4 != num3))
+            int receivedCheckSum = sourceBytes[index++] << 8;
+            receivedCheckSum += sourceBytes[index++];
+            int calculatedCheckSum = CalculateCheckSum(this.CRCBytes, 0, this.CRCBytes.Length);
+            if ((receivedCheckSum != 0) && (calculatedCheckSum != receivedCheckSum))
             {
-                return ("CRC Check failed: Rx: " + num3 + " Calculated: " + num4);
+                return ("CRC Check failed: Rx: " + receivedCheckSum + " Calculated: " + calculatedCheckSum);
             }
             return "";
         }
 
         public static MCCPacket Parse(byte[] sourceBytes)
         {
-            int num = 1;
+            int index = 1;
             if (sourceBytes == null)
             {
                 return new MCCPacket("Source byte array was null");
@@ -258,10 +255,10 @@ namespace MelbeMex.Transport.GenericProtocol.OldProtocol
                 }
             }
             MCCPacket packet = new MCCPacket();
-            packet.cMessageType = sourceBytes[num++];
-            packet.iUnitId = (uint) sourceBytes[num++] << 8;
-            packet.iUnitId += sourceBytes[num++];
-            packet.iSequenceNumber = sourceBytes[num++];
+            packet.cMessageType = sourceBytes[index++];
+            packet.iUnitId = (uint) sourceBytes[index++] << 8;
+            packet.iUnitId += sourceBytes[index++];
+            packet.iSequenceNumber = sourceBytes[index++];
             if ((packet.cMessageType == ACK) || (packet.cMessageType == NAK))
             {
                 return packet;
@@ -270,11 +267,11 @@ namespace MelbeMex.Transport.GenericProtocol.OldProtocol
             {
                 return new MCCPacket("Packet too short");
             }
-            packet.iPayloadLength = sourceBytes[num++] << 8;
-            packet.iPayloadLength += sourceBytes[num++];
-            packet.iPacketNumber = sourceBytes[num++];
-            packet.iPacketTotal = sourceBytes[num++];
-            packet.cSpare = sourceBytes[num++];
+            packet.iPayloadLength = sourceBytes[index++] << 8;
+            packet.iPayloadLength += sourceBytes[index++];
+            packet.iPacketNumber = sourceBytes[index++];
+            packet.iPacketTotal = sourceBytes[index++];
+            packet.cSpare = sourceBytes[index++];
             if (sourceBytes.Length < ((HeaderLength + packet.iPayloadLength) + TrailerLength))
             {
                 return new MCCPacket("Packet too short");
@@ -286,8 +283,8 @@ namespace MelbeMex.Transport.GenericProtocol.OldProtocol
             if (packet.iPayloadLength > 0)
             {
                 packet.aPayload = new byte[packet.iPayloadLength];
-                Array.Copy(sourceBytes, num, packet.aPayload, 0, packet.iPayloadLength);
-                num += packet.iPayloadLength;
+                Array.Copy(sourceBytes, index, packet.aPayload, 0, packet.iPayloadLength);
+                index += packet.iPayloadLength;
             }
             else
             {
@@ -301,12 +298,12 @@ namespace MelbeMex.Transport.GenericProtocol.OldProtocol
             packet.CRCBytes = destinationArray;
             if (CheckCRC)
             {
-                int num3 = sourceBytes[num++] << 8;
-                num3 += sourceBytes[num++];
-                int num4 = CalculateCheckSum(packet.CRCBytes, 0, packet.CRCBytes.Length);
-                if ((num3 != 0) && (num4 != num3))
+                int receivedCheckSum = sourceBytes[index++] << 8;
+                receivedCheckSum += sourceBytes[index++];
+                int calculatedCheckSum = CalculateCheckSum(packet.CRCBytes, 0, packet.CRCBytes.Length);
+                if ((receivedCheckSum != 0) && (calculatedCheckSum != receivedCheckSum))
                 {
-                    return new MCCPacket("CRC Check failed: Rx: " + num3 + " Calculated: " + num4);
+                    return new MCCPacket("CRC Check failed: Rx: " + receivedCheckSum + " Calculated: " + calculatedCheckSum);
                 }
             }
             return packet;
@@ -357,9 +354,9 @@ namespace MelbeMex.Transport.GenericProtocol.OldProtocol
                 this.aPayload.CopyTo(array, index);
                 index += this.aPayload.Length;
             }
-            int num2 = CalculateCheckSum(array, 0, index);
-            array[index++] = (byte) ((num2 & 0xff00) >> 8);
-            array[index++] = (byte) (num2 & 0xff);
+            int checkSum = CalculateCheckSum(array, 0, index);
+            array[index++] = (byte) ((checkSum & 0xff00) >> 8);
+            array[index++] = (byte) (checkSum & 0xff);
             array[index++] = EOT;
             return array;
         }
