@@ -206,7 +206,7 @@ namespace MelbeMex.Transport.GenericProtocol {
         }
 
         private bool IsMd5HashIncluded( Byte b ) {
-            if ( ( b & 0x02 ) != 0x00 ) {
+            if ( ( b & (byte)DeviceFlags.Md5Hash ) != 0x00 ) {
                 return true;
             } else {
                 return false;

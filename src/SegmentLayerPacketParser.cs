@@ -78,7 +78,7 @@ namespace MelbeMex.Transport.GenericProtocol
                 case PacketState.Length:
                     _buffer.WriteByte(b);
                     _checksum += b;
-                    _dataLength |= ((byte)(b & 127)) << _shift;
+                    _dataLength |= (b & 127) << _shift;
                     _shift += 7;
 
                     if ((b & 128) != 0 && _shift > 28)
